@@ -94,6 +94,8 @@ namespace WpsClient
 
                 #region 连接超时处理
 
+                stream?.Close ();
+                tcpClient?.Close ();
                 tcpClient = new TcpClient ();
                 if (timeoutMs <= 0) timeoutMs = connectTimeoutMs;
                 // 可取消的异步操作
@@ -106,6 +108,7 @@ namespace WpsClient
                 if (cancelTask.IsCompleted)
                 {
                     if (cancelTask != null) cancelTask.Dispose ();
+                    tcpClient.Close ();
                     Console.WriteLine ("Connect timeout.");
                     WriteLog (LOG_LEVEL.WARN, "Connect timeout.");
                     return false;
@@ -242,6 +245,8 @@ namespace WpsClient
                     else Console.WriteLine("No data");
 
                     ServerMessage?.Invoke (this, message);
+                    //附属数据没有读完，之后的字节无法再对齐包头
+                    if (dataLength > 0 && message.Data == null) throw new ClientReadException ();
                 }
                 catch (ClientReadException)
                 {
@@ -272,7 +277,7 @@ namespace WpsClient
         {
             int bytesSize = Marshal.SizeOf (default (T));
             byte[] bytes = new byte[bytesSize];
-            int recLength = networkStream.Read (bytes, 1, bytesSize - 1);
+            int recLength = networkStream.ReadAtLeast (bytes.AsSpan (1), bytesSize - 1, false);
 
             if (recLength == bytesSize - 1)
             {

@@ -37,14 +37,14 @@ namespace WpsClient
                 // 绑定本地端口
                 using (udpClient = new UdpClient (port, AddressFamily.InterNetwork))
                 {
+                    Task cancelTask = Task.Delay (timeoutMs);
                     while (true)
                     {
-                        Task cancelTask = Task.Delay (timeoutMs);
                         // 要监听的客户端 ip 和端口
                         Task<UdpReceiveResult> connectTask = udpClient.ReceiveAsync ();
                         await Task.WhenAny (connectTask, cancelTask);
-                        // 超时的时候 cancelTask 会自动触发完成，所以只需要判断是不是它就可以了
-                        if (cancelTask.IsCompleted)
+                        // 超时的时候 cancelTask 会自动触发完成，只要没有收到数据就是超时
+                        if (!connectTask.IsCompleted)
                         {
                             if (cancelTask != null) cancelTask.Dispose ();
                             Console.WriteLine ("UDP listen timeout.");

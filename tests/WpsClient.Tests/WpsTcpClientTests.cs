@@ -100,6 +100,13 @@ namespace WpsClient.Tests
             MessageArgs message = NextMessage ();
             Assert.Equal (3, ((NotifyPacket) message.Message).Code);
             Assert.True (message.Success);
+
+            // 包头分两段到达
+            byte[] split = Bytes (new NotifyPacket { Mark = 255, Code = 4 });
+            peer.Send (split, 3, SocketFlags.None);
+            Thread.Sleep (200);
+            peer.Send (split, 3, split.Length - 3, SocketFlags.None);
+            Assert.Equal (4, ((NotifyPacket) NextMessage ().Message).Code);
         }
 
         [Fact]
@@ -125,6 +132,22 @@ namespace WpsClient.Tests
             peer.Close ();
 
             Assert.True (disconnected.Wait (5000));
+        }
+
+        [Fact]
+        public async Task ServerDisconnected_RaisedWhenDataStallsPastTimeout ()
+        {
+            var disconnected = new ManualResetEventSlim ();
+            client.ServerDisconnected += (sender, e) => disconnected.Set ();
+            await ConnectAsync ();
+            peer.Send (Bytes (new ResponsePacket { Mark = 170, DataType = VerifyDataType.BYTES, DataLength = 12 }).Concat (new byte[] { 1, 2, 3 }).ToArray ());
+
+            Assert.True (messages.TryTake (out MessageArgs stalled, 10000));
+            Assert.False (stalled.Success);
+            // 迟到的其余数据不应被当作下一个包头
+            peer.Send (Bytes (new NotifyPacket { Mark = 255, Code = 9 }).Concat (new byte[] { 0 }).ToArray ());
+            Assert.True (disconnected.Wait (5000));
+            Assert.False (messages.TryTake (out _, 500));
         }
     }
 }
