@@ -41,10 +41,10 @@ namespace WpsClient
                     while (true)
                     {
                         // 要监听的客户端 ip 和端口
-                        Task<UdpReceiveResult> connectTask = udpClient.ReceiveAsync ();
-                        await Task.WhenAny (connectTask, cancelTask);
+                        Task<UdpReceiveResult> receiveTask = udpClient.ReceiveAsync ();
+                        await Task.WhenAny (receiveTask, cancelTask);
                         // 超时的时候 cancelTask 会自动触发完成，只要没有收到数据就是超时
-                        if (!connectTask.IsCompleted)
+                        if (!receiveTask.IsCompleted)
                         {
                             if (cancelTask != null) cancelTask.Dispose ();
                             Console.WriteLine ("UDP listen timeout.");
@@ -52,7 +52,7 @@ namespace WpsClient
                             break;
                         }
 
-                        UdpReceiveResult result = connectTask.Result;
+                        UdpReceiveResult result = receiveTask.Result;
                         string data = Encoding.UTF8.GetString (result.Buffer);
                         if (string.IsNullOrEmpty (data)) continue;
                         //解析数据
