@@ -182,28 +182,28 @@ namespace WpsClient
                     {
                         //响应
                         case 170:
-                            ResponsePacket rePacket = ReadStruct<ResponsePacket> (stream);
-                            rePacket.Mark = 0;
-                            dataLength = rePacket.DataType == VerifyDataType.NULL
+                            ResponsePacket responsePacket = ReadStruct<ResponsePacket> (stream);
+                            responsePacket.Mark = 0;
+                            dataLength = responsePacket.DataType == VerifyDataType.NULL
                                 ? 0 :
-                                (int) rePacket.DataLength;
-                            packet = rePacket;
-                            message.Success = rePacket.Code == RepType.SUCCESS;
+                                (int) responsePacket.DataLength;
+                            packet = responsePacket;
+                            message.Success = responsePacket.Code == RepType.SUCCESS;
                             retryCount = 0;
-                            Console.WriteLine($"Get server response message {rePacket.ResponseCommand} #{rePacket.RequestSerial}");
+                            Console.WriteLine($"Get server response message {responsePacket.ResponseCommand} #{responsePacket.RequestSerial}");
                             break;
 
                         //通知
                         case 255:
-                            NotifyPacket notPacket = ReadStruct<NotifyPacket> (stream);
-                            notPacket.Mark = 255;
-                            dataLength = notPacket.DataType == VerifyDataType.NULL
+                            NotifyPacket notifyPacket = ReadStruct<NotifyPacket> (stream);
+                            notifyPacket.Mark = 255;
+                            dataLength = notifyPacket.DataType == VerifyDataType.NULL
                                 ? 0 :
-                                (int) notPacket.DataLength;
-                            packet = notPacket;
+                                (int) notifyPacket.DataLength;
+                            packet = notifyPacket;
                             message.Success = true;
                             retryCount = 0;
-                            Console.WriteLine($"Get server noitce message {notPacket.Code}");
+                            Console.WriteLine($"Get server noitce message {notifyPacket.Code}");
                             break;
 
                         //无数据
