@@ -20,18 +20,18 @@ namespace WpsClient
 
         public static void RemoveListener<T> (GameEventListener<T> listener) where T : PacketBase
         {
-            if (listenerMap.TryGetValue (listener, out var value))
+            if (listenerMap.TryGetValue (listener, out var gameEventListener))
             {
-                if (gameEventToListenerMap.TryGetValue (typeof (T), out var value2))
+                if (gameEventToListenerMap.TryGetValue (typeof (T), out var listeners))
                 {
-                    value2 -= value;
-                    if (value2 == null)
+                    listeners -= gameEventListener;
+                    if (listeners == null)
                     {
                         gameEventToListenerMap.Remove (typeof (T));
                     }
                     else
                     {
-                        gameEventToListenerMap[typeof (T)] = value2;
+                        gameEventToListenerMap[typeof (T)] = listeners;
                     }
                 }
 
@@ -41,10 +41,10 @@ namespace WpsClient
 
         public static void Trigger (PacketBase e)
         {
-            GameEventListener value;
-            if (gameEventToListenerMap.TryGetValue (e.GetType (), out value))
+            GameEventListener listeners;
+            if (gameEventToListenerMap.TryGetValue (e.GetType (), out listeners))
             {
-                value (e);
+                listeners (e);
             }
         }
 
@@ -53,9 +53,9 @@ namespace WpsClient
             if (listenerMap.ContainsKey (listener)) return null;
             GameEventListener gameEventListener = (PacketBase e) => listener ((T) e);
             listenerMap[listener] = gameEventListener;
-            if (gameEventToListenerMap.TryGetValue (typeof (T), out var value))
+            if (gameEventToListenerMap.TryGetValue (typeof (T), out var listeners))
             {
-                gameEventToListenerMap[typeof (T)] = value += gameEventListener;
+                gameEventToListenerMap[typeof (T)] = listeners + gameEventListener;
             }
             else
             {
